@@ -22,7 +22,6 @@ namespace Produire
 
 			compiler.IncludePlugins = false;
 			string file = null;
-			string ext = ".exe";
 
 			Compiler.FullCompileMode mode = Compiler.FullCompileMode.Console;
 			// Later switches override earlier ones, and any argument that is not a known switch
@@ -55,7 +54,6 @@ namespace Produire
 					case "/lib":
 					case "/library":
 						mode = Compiler.FullCompileMode.ClassLibrary;
-						ext = ".dll";
 						break;
 					case "/exe":
 					case "/console":
@@ -106,6 +104,10 @@ namespace Produire
 				docs.Add(ProduireFile.Load(file));
 			} else {
 				ProjectLoader pi = ProjectLoader.LoadProject(file);
+				if (pi == null) {
+					Console.WriteLine("プロデルプログラムまたはプロデルプロジェクトが指定されていません。");
+					return;
+				}
 				if (!string.IsNullOrEmpty(pi.IconPath)) {
 					compiler.IconPath = pi.IconPath;
 				}
@@ -133,9 +135,10 @@ namespace Produire
 			}
 
 			string fullFile = System.IO.Path.GetFullPath(file);
-			// The output goes next to the input file, using the input's base name and ".exe" or
-			// ".dll"; the extension comes only from /library, not from a project's kind.
-			string to = Path.Combine(Path.GetDirectoryName(fullFile), Path.GetFileNameWithoutExtension(file)) + ext;
+			// The output goes next to the input file, using the input's base name and ".dll" for a
+			// library, ".exe" otherwise.
+			string to = Path.Combine(Path.GetDirectoryName(fullFile), Path.GetFileNameWithoutExtension(file))
+				+ (mode == Compiler.FullCompileMode.ClassLibrary ? ".dll" : ".exe");
 			Console.WriteLine("中間コードを生成中...");
 			compiler.CompileError += new Compiler.ScriptFullCompiler.CompileErrorHandler(compiler_CompileError);
 			if (compiler.Compile(docs, to, mode)) {
@@ -145,6 +148,7 @@ namespace Produire
 				Console.WriteLine("失敗しました。エンターキーを押して下さい。");
 				// Waits for a key so the error messages stay visible before the window closes.
 				Console.Read();
+				return;
 			}
 
 			Console.WriteLine();

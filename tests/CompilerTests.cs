@@ -105,6 +105,10 @@ namespace Produire.Tests
 			Assembly assembly = Assembly.LoadFile(exe);
 			Assert.Equal(new Version(2, 3, 4, 5), assembly.GetName().Version);
 			Assert.Equal("me", assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "作者").Value);
+
+			File.WriteAllText(project, File.ReadAllText(project).Replace("Console", "Library"));
+			Run(project);
+			Assert.True(File.Exists(Path.Combine(dir, "app.dll")));
 		}
 
 		[Fact]
@@ -114,6 +118,14 @@ namespace Produire.Tests
 			Assert.Contains("エラー:", output);
 			Assert.Contains("bad.rdr(2)", output);
 			Assert.Contains("失敗しました", output);
+			Assert.DoesNotContain("生成されました", output);
+			Assert.False(File.Exists(Path.Combine(dir, "bad.exe")));
+		}
+
+		[Fact]
+		public void FileThatIsNotAProjectGivesTheNoFileMessage()
+		{
+			Assert.Contains("指定されていません", Run(Write("notes.txt", "notes")));
 		}
 	}
 }
