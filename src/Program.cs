@@ -70,12 +70,19 @@ namespace Produire
 						break;
 					case "/icon":
 						// The next argument is consumed as the value; a trailing /icon with
-						// nothing after it reads past the end of args.
-						compiler.IconPath = args[++i];
+						// nothing after it is ignored.
+						if (i + 1 < args.Length) {
+							compiler.IconPath = args[++i];
+						}
 						break;
 					case "/version":
+						if (i + 1 == args.Length) {
+							break;
+						}
 						string v = args[++i];
 						string[] vs = v.Split('.');
+						// Missing parts are read as 0.
+						Array.Resize(ref vs, 4);
 						int.TryParse(vs[0], out compiler.ProjectVersion[0]);
 						int.TryParse(vs[1], out compiler.ProjectVersion[1]);
 						int.TryParse(vs[2], out compiler.ProjectVersion[2]);
@@ -98,13 +105,13 @@ namespace Produire
 			Console.WriteLine();
 
 			Console.WriteLine("プログラムを解析中...");
-			// Only the exact lowercase ".rdr" extension is compiled as a single script; every
+			// A file with the ".rdr" extension, in any case, is compiled as a single script; every
 			// other file is treated as a project.
-			if (Path.GetExtension(file) == ".rdr") {
+			if (string.Equals(Path.GetExtension(file), ".rdr", StringComparison.OrdinalIgnoreCase)) {
 				docs.Add(ProduireFile.Load(file));
 			} else {
 				ProjectLoader pi = ProjectLoader.LoadProject(file);
-				if (pi == null) {
+				if (pi == null || pi.Sources == null) {
 					Console.WriteLine("プロデルプログラムまたはプロデルプロジェクトが指定されていません。");
 					return;
 				}

@@ -120,7 +120,7 @@ namespace Produire
 					string value = loc.Value;
 					// A value whose second character is ':' is taken as an absolute drive path and
 					// left unchanged; anything else is resolved against the project file's folder.
-					if (value.Length != 0 && value.Substring(1, 1) != ":") {
+					if (value.Length != 0 && (value.Length == 1 || value.Substring(1, 1) != ":")) {
 						value = Path.Combine(dir, value);
 					}
 					XmlAttribute open = item.Attributes[beginAttr];
@@ -144,6 +144,8 @@ namespace Produire
 					XmlAttribute v = verNode.Attributes[valueAttr];
 					if (v != null) {
 						string[] value = v.Value.Split('.');
+						// Missing parts are read as 0.
+						Array.Resize(ref value, 4);
 						pi.Version = new int[4];
 						int.TryParse(value[0], out pi.Version[0]);
 						int.TryParse(value[1], out pi.Version[1]);

@@ -66,7 +66,7 @@ namespace Produire.Tests
 		[Fact]
 		public void ScriptCompilesToProgramThatPrintsItsTexts()
 		{
-			string script = Write("hello.rdr", "「こんにちは」を表示する\n\n  「He said \"hi\" \\ ok」を表示する  \n");
+			string script = Write("hello.RDR", "「こんにちは」を表示する\n\n  「He said \"hi\" \\ ok」を表示する  \n");
 			Assert.Contains("完了しました", Run("/anycpu", script));
 			Assert.Equal("こんにちは\nHe said \"hi\" \\ ok\n", Dotnet(Path.Combine(dir, "hello.exe")));
 		}
@@ -97,11 +97,12 @@ namespace Produire.Tests
 		{
 			Write("sub/s.rdr", "「sub」を表示する");
 			Write("main.rdr", "「start」を表示する");
-			string project = Write("app.xml", "<プロジェクト><一覧><項目 位置=\"sub/s.rdr\"/><項目 位置=\"main.rdr\" 開始=\"○\"/></一覧>"
+			Write("z", "「z」を表示する");
+			string project = Write("app.xml", "<プロジェクト><一覧><項目 位置=\"sub/s.rdr\"/><項目 位置=\"main.rdr\" 開始=\"○\"/><項目 位置=\"z\"/></一覧>"
 				+ "<バージョン 値=\"2.3.4.5\"><項目 名前=\"作者\" 値=\"me\"/></バージョン><実行開始 形式=\"Console\"/></プロジェクト>");
 			Run("/anycpu", project);
 			string exe = Path.Combine(dir, "app.exe");
-			Assert.Equal("start\nsub\n", Dotnet(exe));
+			Assert.Equal("start\nsub\nz\n", Dotnet(exe));
 			Assembly assembly = Assembly.LoadFile(exe);
 			Assert.Equal(new Version(2, 3, 4, 5), assembly.GetName().Version);
 			Assert.Equal("me", assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "作者").Value);
@@ -126,6 +127,7 @@ namespace Produire.Tests
 		public void FileThatIsNotAProjectGivesTheNoFileMessage()
 		{
 			Assert.Contains("指定されていません", Run(Write("notes.txt", "notes")));
+			Assert.Contains("指定されていません", Run(Write("empty.xml", "<プロジェクト/>")));
 		}
 	}
 }
