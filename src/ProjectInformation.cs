@@ -52,7 +52,7 @@ namespace Produire
 		private const string modeAttr = "モード";
 		private const string typeAttr = "形式";
 		private const string valueAttr = "値";
-		private const string valueElement = "位置";
+		private const string locationAttr = "位置";
 		private const string itemElement = "項目";
 		private const string nameAttr = "名前";
 		private const string beginAttr = "開始";
@@ -113,7 +113,7 @@ namespace Produire
 					if (item.Name != itemElement) {
 						continue;
 					}
-					XmlAttribute loc = item.Attributes[valueElement];
+					XmlAttribute loc = item.Attributes[locationAttr];
 					if (loc == null) {
 						continue;
 					}
@@ -123,8 +123,8 @@ namespace Produire
 					if (value.Length != 0 && (value.Length == 1 || value.Substring(1, 1) != ":")) {
 						value = Path.Combine(dir, value);
 					}
-					XmlAttribute open = item.Attributes[beginAttr];
-					if (open != null && open.Value == "○") {
+					XmlAttribute begin = item.Attributes[beginAttr];
+					if (begin != null && begin.Value == "○") {
 						// An item marked "○" as the start file is moved to the front, so the start
 						// file comes first in the source list whatever its position in the file;
 						// if several are marked, the last one read ends up first.
