@@ -79,8 +79,7 @@ namespace Produire
 						if (i + 1 == args.Length) {
 							break;
 						}
-						string v = args[++i];
-						string[] vs = v.Split('.');
+						string[] vs = args[++i].Split('.');
 						// Missing parts are read as 0.
 						Array.Resize(ref vs, 4);
 						int.TryParse(vs[0], out compiler.ProjectVersion[0]);
@@ -141,13 +140,13 @@ namespace Produire
 				}
 			}
 
-			string fullFile = System.IO.Path.GetFullPath(file);
+			string fullFile = Path.GetFullPath(file);
 			// The output goes next to the input file, using the input's base name and ".dll" for a
 			// library, ".exe" otherwise.
 			string to = Path.Combine(Path.GetDirectoryName(fullFile), Path.GetFileNameWithoutExtension(file))
 				+ (mode == Compiler.FullCompileMode.ClassLibrary ? ".dll" : ".exe");
 			Console.WriteLine("中間コードを生成中...");
-			compiler.CompileError += new Compiler.ScriptFullCompiler.CompileErrorHandler(compiler_CompileError);
+			compiler.CompileError += compiler_CompileError;
 			if (compiler.Compile(docs, to, mode)) {
 				Console.WriteLine("完了しました！");
 			} else {
